@@ -1,0 +1,7 @@
+namespace Calderix.Focus.Simulation
+{
+	/// <summary>
+	/// Unlike the device list handler, this signature carries no sender, only the event arguments.
+	/// </summary>
+	internal delegate void GraphModeEvent(GraphModeEventArgs e);
+}

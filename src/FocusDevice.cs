@@ -31,7 +31,7 @@ namespace Calderix.Focus
         private StackMate stackMate;
 
         /// <summary>
-        /// Throws when the gain lines on either channel do not match the model's speaker count, or
+        /// Throws when the gain lines or delays on either channel do not match the model's speaker count, or
         /// when only one of the two high-pass entries is present.
         /// </summary>
         public FocusDevice(ComDeviceStatus status, List<DataType> focusData, LineDataSet lineDataSet)
@@ -110,10 +110,10 @@ namespace Calderix.Focus
             if (lineDataSet.SpeakerCount != focusGainLine[2].Count)
                 throw new Exception("Wrong focusGainLine count");
 
-            if (lineDataSet.SpeakerCount != focusGainLine[1].Count)
+            if (lineDataSet.SpeakerCount != focusDelay[1].Count)
                 throw new Exception("Wrong focusDelay count");
 
-            if (lineDataSet.SpeakerCount != focusGainLine[2].Count)
+            if (lineDataSet.SpeakerCount != focusDelay[2].Count)
                 throw new Exception("Wrong focusDelay count");
 
             // Zero entries means the model has no high-pass. A single entry is rejected because

@@ -5,7 +5,7 @@ namespace Calderix.Focus
 	/// </summary>
 	internal enum RestoreStackMode
 	{
-		Internal,
+		InternalAllways,
 		External
 	}
 }

@@ -185,3 +185,63 @@ namespace Calderix.Focus.DeviceList
         }
     }
 }
+
+namespace Calderix.Focus.DeviceList
+{
+    /// <summary>
+    /// Paints one text of the row's device, centred and shortened like the status text.
+    /// </summary>
+    abstract class FocusLineDeviceListTextCell : FocusLineDeviceListCell
+    {
+        protected abstract string getText(FocusBaseData focusBaseData);
+
+        protected override void Paint(Graphics graphics, Rectangle clipBounds, Rectangle cellBounds, int rowIndex, DataGridViewElementStates cellState, object value, object formattedValue, string errorText, DataGridViewCellStyle cellStyle, DataGridViewAdvancedBorderStyle advancedBorderStyle, DataGridViewPaintParts paintParts)
+        {
+            FocusBaseData focusBaseData = this.Value as FocusBaseData;
+
+            // The device object's own text is left out of the base paint.
+            base.Paint(graphics, clipBounds, cellBounds, rowIndex, cellState, value,
+                formattedValue, errorText, cellStyle, advancedBorderStyle, paintParts & ~DataGridViewPaintParts.ContentForeground);
+
+            if (focusBaseData == null) return;
+            this.prepareBounds(cellBounds);
+            this.prepareCellText(getText(focusBaseData), cellStyle);
+            this.drawCellText(graphics);
+        }
+    }
+
+    class FocusLineDeviceListDeviceAddrCell : FocusLineDeviceListTextCell
+    {
+        protected override string getText(FocusBaseData focusBaseData)
+        {
+            return focusBaseData.GetDeviceAddr().ToString();
+        }
+    }
+
+    class FocusLineDeviceListNameCell : FocusLineDeviceListTextCell
+    {
+        protected override string getText(FocusBaseData focusBaseData)
+        {
+            return focusBaseData.GetDeviceName();
+        }
+    }
+
+    class FocusLineDeviceListFocusTypeCell : FocusLineDeviceListTextCell
+    {
+        protected override string getText(FocusBaseData focusBaseData)
+        {
+            return focusBaseData.GetFocusType();
+        }
+    }
+
+    /// <summary>
+    /// The Mute and Group columns are hidden; their cells paint as plain device list cells.
+    /// </summary>
+    class FocusLineDeviceListMuteCell : FocusLineDeviceListCell
+    {
+    }
+
+    class FocusLineDeviceListGroupCell : FocusLineDeviceListCell
+    {
+    }
+}

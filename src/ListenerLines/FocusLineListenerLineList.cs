@@ -1,5 +1,4 @@
 using Calderix.GUI;
-using Calderix.Net;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -776,6 +776,30 @@ namespace Calderix.Focus.ParametersControl
 
 		#endregion
 
+		/// <summary>
+		/// Paint writes Value on every pass. An equal value is not stored again, because under Mono
+		/// each store raises CellValueChanged and repaints the cell, which never lets the grid rest.
+		/// </summary>
+		/// <summary>
+		/// Init makes value cells writable in the read-only value column. Mono still inherits the
+		/// column's read-only state, so the cell's own setting is applied here.
+		/// </summary>
+		public override DataGridViewElementStates GetInheritedState(int rowIndex)
+		{
+			DataGridViewElementStates state = base.GetInheritedState(rowIndex);
+			return ReadOnly ? state : state & ~DataGridViewElementStates.ReadOnly;
+		}
+
+		protected override bool SetValue(int rowIndex, object value)
+		{
+			if (Equals(GetValue(rowIndex), value))
+			{
+				return true;
+			}
+
+			return base.SetValue(rowIndex, value);
+		}
+
 		protected override void Paint(Graphics graphics, Rectangle clipBounds, Rectangle cellBounds, int rowIndex, 
 			DataGridViewElementStates cellState, object value, object formattedValue, string errorText, 
 			DataGridViewCellStyle cellStyle, DataGridViewAdvancedBorderStyle advancedBorderStyle, 

@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Calderix.Communication;
+using Calderix.Communication.Types;
+using Calderix.Focus;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Calderix.Focus.Tests
+{
+    /// <summary>
+    /// A window with a FocusLinePanel, as the example host builds it, and the devices handed to it.
+    /// </summary>
+    public class Host : IDisposable
+    {
+        public readonly Form Form = new Form { Width = 1200, Height = 800 };
+        public readonly FocusLinePanel Panel;
+        public readonly Dictionary<int, List<DataType>> Data = new Dictionary<int, List<DataType>>();
+        public readonly Dictionary<int, ComDeviceStatus> Status = new Dictionary<int, ComDeviceStatus>();
+
+        public Host(params int[] addrs) : this(false, addrs)
+        {
+        }
+
+        public Host(bool devMode, params int[] addrs)
+        {
+            Panel = new FocusLinePanel(Form, devMode);
+            foreach (int addr in addrs)
+            {
+                List<DataType> dataTypes;
+                Status[addr] = Example.Program.CreateDevice(addr, "Device " + addr, true, out dataTypes);
+                Data[addr] = dataTypes;
+                Panel.AddDevice(Status[addr], dataTypes);
+            }
+        }
+
+        public LineFocusParameters Param(int addr, int channel, int index)
+        {
+            return Data[addr].OfType<LineFocusParameters>().First(p => p.Channel == channel && p.FunctionIndex == index);
+        }
+
+        public double[] Delays(int addr, int channel)
+        {
+            return Data[addr].OfType<FocusDelay>().Where(d => d.Channel == channel).OrderBy(d => d.FunctionIndex).Select(d => d.Delay).ToArray();
+        }
+
+        public double[] Gains(int addr, int channel)
+        {
+            return Data[addr].OfType<FocusGainLine>().Where(d => d.Channel == channel).OrderBy(d => d.FunctionIndex).Select(d => d.Gain).ToArray();
+        }
+
+        public T Get<T>(int addr) where T : DataType
+        {
+            return Data[addr].OfType<T>().First();
+        }
+
+        /// <summary>
+        /// The first control of type T inside the panel.
+        /// </summary>
+        public T Find<T>() where T : Control
+        {
+            return FindAll<T>(Panel).First();
+        }
+
+        public static IEnumerable<T> FindAll<T>(Control parent) where T : Control
+        {
+            foreach (Control c in parent.Controls)
+            {
+                if (c is T)
+                    yield return (T)c;
+                foreach (T t in FindAll<T>(c))
+                    yield return t;
+            }
+        }
+
+        public static object Field(object owner, string name)
+        {
+            return owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+        }
+
+        public void Dispose()
+        {
+            Form.Dispose();
+        }
+    }
+}

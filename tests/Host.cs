@@ -6,6 +6,8 @@ using System.Windows.Forms;
 using Calderix.Communication;
 using Calderix.Communication.Types;
 using Calderix.Focus;
+using Calderix.Focus.DeviceList;
+using Calderix.Focus.ParametersControl;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -75,6 +77,25 @@ namespace Calderix.Focus.Tests
                 foreach (T t in FindAll<T>(c))
                     yield return t;
             }
+        }
+
+        /// <summary>
+        /// Selects the device list rows of the given devices, as a user does.
+        /// </summary>
+        public void Select(params int[] addrs)
+        {
+            DataGridView grid = Find<FocusLineDeviceList.DeviceListGrid>();
+            grid.ClearSelection();
+            foreach (DataGridViewRow row in grid.Rows)
+                row.Selected = addrs.Contains(((FocusBaseData)row.Cells[0].Value).GetDeviceAddr());
+        }
+
+        /// <summary>
+        /// The value cell of the parameter grid row with this name.
+        /// </summary>
+        internal FocusLineParameterValueCell Cell(string name)
+        {
+            return (FocusLineParameterValueCell)Find<FocusLineParametersGrid>().Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[0].Value == name).Cells[1];
         }
 
         public static object Field(object owner, string name)

@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+using Calderix.Communication.Types;
+using Calderix.Focus.DeviceList;
+using Calderix.Focus.ParametersControl;
+using Xunit;
+
+namespace Calderix.Focus.Tests
+{
+    public class DeviceTests
+    {
+        [Fact]
+        public void AddDeviceListsItAndRemoveDeviceTakesItOut()
+        {
+            using (Host host = new Host(1, 2))
+            {
+                FocusDeviceData data = host.Panel.GetFocusDeviceList(false)[1];
+                Assert.Equal("Device 1", data.Name);
+                Assert.Equal("Line 8", data.DeviceType);
+
+                host.Panel.RemoveDevice(1);
+
+                Assert.Equal(new[] { 2 }, host.Panel.GetFocusDeviceList(false).Keys);
+                Assert.Single(host.Find<FocusLineDeviceList.DeviceListGrid>().Rows.Cast<DataGridViewRow>());
+            }
+        }
+
+        [Fact]
+        public void DeviceWhoseDataDoesNotFitItsModelIsRefused()
+        {
+            using (Host host = new Host())
+            {
+                List<DataType> dataTypes;
+                var status = Example.Program.CreateDevice(1, "a", true, out dataTypes);
+                dataTypes.Remove(dataTypes.OfType<FocusDelay>().Last());
+                Assert.Equal("Wrong focusDelay count", Assert.Throws<Exception>(() => host.Panel.AddDevice(status, dataTypes)).Message);
+
+                status = Example.Program.CreateDevice(2, "b", true, out dataTypes);
+                dataTypes.Remove(dataTypes.OfType<Xover>().First());
+                Assert.Equal("Wrong focusXover count", Assert.Throws<Exception>(() => host.Panel.AddDevice(status, dataTypes)).Message);
+            }
+        }
+
+        [Fact]
+        public void SelectingDevicesFeedsTheGridAndMixedValuesAreMarked()
+        {
+            using (Host host = new Host(1, 2))
+            {
+                host.Param(2, 1, 7).Value = -6;
+                host.Select(1, 2);
+
+                FocusLineParametersGrid grid = host.Find<FocusLineParametersGrid>();
+                Assert.True(grid.Rows.Cast<DataGridViewRow>().Count(r => r.Visible) > 10);
+                Assert.True(WarningPixels(grid) > 0);
+
+                host.Param(2, 1, 7).Value = 0;
+                Assert.Equal(0, WarningPixels(grid));
+
+                host.Select();
+                Assert.All(grid.Rows.Cast<DataGridViewRow>(), r => Assert.False(r.Visible));
+            }
+        }
+
+        /// <summary>
+        /// Pixels of the warning triangle drawn in cells whose devices differ.
+        /// </summary>
+        private static int WarningPixels(Control grid)
+        {
+            using (Bitmap bitmap = new Bitmap(grid.Width, grid.Height))
+            {
+                grid.DrawToBitmap(bitmap, new Rectangle(0, 0, grid.Width, grid.Height));
+                int count = 0;
+                for (int x = 0; x < bitmap.Width; x++)
+                    for (int y = 0; y < bitmap.Height; y++)
+                        if (bitmap.GetPixel(x, y).ToArgb() == Color.FromArgb(0xFF, 0xCC, 0x00).ToArgb())
+                            count++;
+                return count;
+            }
+        }
+    }
+}

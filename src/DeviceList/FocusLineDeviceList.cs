@@ -281,7 +281,7 @@ namespace Calderix.Focus.DeviceList
 
     #region private member
 
-    internal class DeviceListGrid : DataGridView
+    internal class DeviceListGrid : SortCompareGridView
     {
       public DeviceListGrid() {
         // Cuts flicker from the periodic full-grid Refresh.

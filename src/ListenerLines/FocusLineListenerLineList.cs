@@ -25,7 +25,7 @@ namespace Calderix.Focus.ListenerLines
         public event EventHandler Changed;
         public FocusLineListenerLineList(Control parent, List<ListenerLine> listenerLines)
         {
-            this.grid = new DataGridView();
+            this.grid = new SortCompareGridView();
 
             this.initGrid();
             this.initColumns();

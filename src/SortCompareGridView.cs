@@ -1,6 +1,7 @@
 using System;
-using System.Collections;
+using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace Calderix.Focus
@@ -13,11 +14,15 @@ namespace Calderix.Focus
     {
         public override void Sort(DataGridViewColumn dataGridViewColumn, ListSortDirection direction)
         {
-            Sort(new RowComparer(this, dataGridViewColumn, direction));
+            // The rows are ordered before any of them moves, so the row indexes passed to
+            // SortCompare still name the rows compared.
+            DataGridViewRow[] rows = Rows.Cast<DataGridViewRow>().OrderBy(r => r, new RowComparer(this, dataGridViewColumn, direction)).ToArray();
+            Rows.Clear();
+            Rows.AddRange(rows);
             dataGridViewColumn.HeaderCell.SortGlyphDirection = direction == ListSortDirection.Ascending ? SortOrder.Ascending : SortOrder.Descending;
         }
 
-        private class RowComparer : IComparer
+        private class RowComparer : IComparer<DataGridViewRow>
         {
             private SortCompareGridView grid;
             private DataGridViewColumn column;
@@ -33,10 +38,8 @@ namespace Calderix.Focus
             /// <summary>
             /// Rows that no SortCompare handler orders are compared by the text of their values.
             /// </summary>
-            public int Compare(object x, object y)
+            public int Compare(DataGridViewRow row1, DataGridViewRow row2)
             {
-                DataGridViewRow row1 = (DataGridViewRow)x;
-                DataGridViewRow row2 = (DataGridViewRow)y;
                 DataGridViewSortCompareEventArgs e = new DataGridViewSortCompareEventArgs(column,
                     row1.Cells[column.Index].Value, row2.Cells[column.Index].Value, row1.Index, row2.Index);
                 grid.OnSortCompare(e);

@@ -54,30 +54,13 @@ namespace Calderix.Focus.Tests
 
                 FocusLineParametersGrid grid = host.Find<FocusLineParametersGrid>();
                 Assert.True(grid.Rows.Cast<DataGridViewRow>().Count(r => r.Visible) > 10);
-                Assert.True(WarningPixels(grid) > 0);
+                Assert.True(Host.Pixels(grid, Color.FromArgb(0xFF, 0xCC, 0x00)).Count > 0);
 
                 host.Param(2, 1, 7).Value = 0;
-                Assert.Equal(0, WarningPixels(grid));
+                Assert.Empty(Host.Pixels(grid, Color.FromArgb(0xFF, 0xCC, 0x00)));
 
                 host.Select();
                 Assert.All(grid.Rows.Cast<DataGridViewRow>(), r => Assert.False(r.Visible));
-            }
-        }
-
-        /// <summary>
-        /// Pixels of the warning triangle drawn in cells whose devices differ.
-        /// </summary>
-        private static int WarningPixels(Control grid)
-        {
-            using (Bitmap bitmap = new Bitmap(grid.Width, grid.Height))
-            {
-                grid.DrawToBitmap(bitmap, new Rectangle(0, 0, grid.Width, grid.Height));
-                int count = 0;
-                for (int x = 0; x < bitmap.Width; x++)
-                    for (int y = 0; y < bitmap.Height; y++)
-                        if (bitmap.GetPixel(x, y).ToArgb() == Color.FromArgb(0xFF, 0xCC, 0x00).ToArgb())
-                            count++;
-                return count;
             }
         }
     }

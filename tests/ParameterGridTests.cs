@@ -102,21 +102,14 @@ namespace Calderix.Focus.Tests
                 host.Get<PositionSensor>(1).NewData += (s, e) => answers.Add(((DataTypeNewDataEventArgs)e).Trigger);
 
                 // Paint lays out the READ button, then a press on it and a click read the sensors.
-                FocusLineParametersGrid grid = host.Find<FocusLineParametersGrid>();
-                using (Bitmap bitmap = new Bitmap(grid.Width, grid.Height))
-                    grid.DrawToBitmap(bitmap, new Rectangle(0, 0, grid.Width, grid.Height));
+                Host.Pixels(host.Find<FocusLineParametersGrid>(), Color.Black);
                 FocusLineParameterValueCell sensor = host.Cell("Position sensor [°]");
-                Call(sensor, "OnMouseDown", new DataGridViewCellMouseEventArgs(1, sensor.RowIndex, 3, 3, new MouseEventArgs(MouseButtons.Left, 1, 3, 3, 0)));
-                Call(sensor, "OnClick", new DataGridViewCellEventArgs(1, sensor.RowIndex));
+                Host.Call(sensor, "OnMouseDown", new DataGridViewCellMouseEventArgs(1, sensor.RowIndex, 3, 3, new MouseEventArgs(MouseButtons.Left, 1, 3, 3, 0)));
+                Host.Call(sensor, "OnClick", new DataGridViewCellEventArgs(1, sensor.RowIndex));
 
                 Assert.Equal(DataTypeNewDataEventTrigger.DspValueReadback, Assert.Single(answers));
                 Assert.True(host.Get<PositionSensor>(1).Changed && host.Get<PositionSensor>(2).Changed);
             }
-        }
-
-        private static void Call(object owner, string name, object args)
-        {
-            owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { args.GetType() }, null).Invoke(owner, new[] { args });
         }
     }
 }

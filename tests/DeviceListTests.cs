@@ -1,6 +1,9 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Calderix.Focus.DeviceList;
+using Calderix.GUI;
+using Calderix.SpeakerArray;
 using Xunit;
 
 namespace Calderix.Focus.Tests
@@ -60,6 +63,23 @@ namespace Calderix.Focus.Tests
 
                 grid.Sort(grid.Columns[3], System.ComponentModel.ListSortDirection.Ascending);
                 Assert.Equal(new[] { 2, 3, 1 }, Order(grid));
+            }
+        }
+
+        [Fact]
+        public void StatusShowsOnlineOfflineAndVirtual()
+        {
+            using (Host host = new Host(1))
+            {
+                DataGridView grid = host.Find<FocusLineDeviceList.DeviceListGrid>();
+                Assert.NotEmpty(Host.Pixels(grid, CalderixNetColor.Green));
+
+                host.Status[1].Online = false;
+                Assert.Empty(Host.Pixels(grid, CalderixNetColor.Green));
+                Assert.NotEmpty(Host.Pixels(grid, CalderixNetColor.Red));
+
+                host.Panel.CreateSubArray(new List<CombinedSpeaker> { new CombinedArraySpeaker(11, 1) }, 0.6f);
+                Assert.NotEmpty(Host.Pixels(grid, CalderixNetColor.Blue));
             }
         }
 

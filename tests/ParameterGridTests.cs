@@ -88,6 +88,24 @@ namespace Calderix.Focus.Tests
         }
 
         [Fact]
+        public void SyncValueSendsTheShownValueAgain()
+        {
+            using (Host host = new Host(1))
+            {
+                host.Select(1);
+                host.Param(1, 1, 4).Load(new LineFocusParameters(1, 1, 4, 10, 0), DataTypeNewDataEventTrigger.DspValueReadback);
+                Assert.All(host.Delays(1, 1), d => Assert.Equal(0, d));
+
+                FocusLineParametersGrid grid = host.Find<FocusLineParametersGrid>();
+                Host.Pixels(grid, Color.Black);   // paint shows the value in the cell
+                grid.CurrentCell = host.Cell("Scan angle [°]");
+                grid.ContextMenu.MenuItems.Cast<MenuItem>().First(m => m.Text == "Sync value").PerformClick();
+
+                Assert.True(host.Delays(1, 1)[7] > host.Delays(1, 1)[0]);
+            }
+        }
+
+        [Fact]
         public void CardioidAndPositionSensorRowsReachTheAuxData()
         {
             using (Host host = new Host(1, 2))

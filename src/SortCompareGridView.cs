@@ -17,8 +17,12 @@ namespace Calderix.Focus
             // The rows are ordered before any of them moves, so the row indexes passed to
             // SortCompare still name the rows compared.
             DataGridViewRow[] rows = Rows.Cast<DataGridViewRow>().OrderBy(r => r, new RowComparer(this, dataGridViewColumn, direction)).ToArray();
+            DataGridViewRow[] selected = SelectedRows.Cast<DataGridViewRow>().ToArray();
             Rows.Clear();
             Rows.AddRange(rows);
+            ClearSelection();
+            foreach (DataGridViewRow row in selected)
+                row.Selected = true;
             dataGridViewColumn.HeaderCell.SortGlyphDirection = direction == ListSortDirection.Ascending ? SortOrder.Ascending : SortOrder.Descending;
         }
 

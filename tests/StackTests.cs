@@ -43,6 +43,12 @@ namespace Calderix.Focus.Tests
                 double step = 0.105 * Math.Sin(10 * Math.PI / 180) / 340;
                 for (int i = 1; i < 16; i++)
                     Assert.Equal(step, delays[i] - delays[i - 1], 9);
+
+                // The window spans all 16 speakers: the second device's last gain mirrors the first's.
+                host.Cell("Window").Value = "1";
+                host.Cell("Window").CommitEdit();
+                Assert.Equal(host.Gains(1, 1)[0], host.Gains(2, 1)[7], 9);
+                Assert.True(host.Gains(2, 1)[0] > host.Gains(1, 1)[0]);
                 Assert.Equal(10, host.Param(2, 1, 4).Value);
 
                 host.Panel.ReleaseStackOrArray(Speakers(2));

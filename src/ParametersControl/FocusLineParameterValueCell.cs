@@ -777,10 +777,6 @@ namespace Calderix.Focus.ParametersControl
 		#endregion
 
 		/// <summary>
-		/// Paint writes Value on every pass. An equal value is not stored again, because under Mono
-		/// each store raises CellValueChanged and repaints the cell, which never lets the grid rest.
-		/// </summary>
-		/// <summary>
 		/// Init makes value cells writable in the read-only value column. Mono still inherits the
 		/// column's read-only state, so the cell's own setting is applied here.
 		/// </summary>
@@ -790,6 +786,10 @@ namespace Calderix.Focus.ParametersControl
 			return ReadOnly ? state : state & ~DataGridViewElementStates.ReadOnly;
 		}
 
+		/// <summary>
+		/// Paint writes Value on every pass. An equal value is not stored again, because under Mono
+		/// each store raises CellValueChanged and repaints the cell, which never lets the grid rest.
+		/// </summary>
 		protected override bool SetValue(int rowIndex, object value)
 		{
 			if (Equals(GetValue(rowIndex), value))

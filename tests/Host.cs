@@ -91,6 +91,11 @@ namespace Calderix.Focus.Tests
                 row.Selected = addrs.Contains(((FocusBaseData)row.Cells[0].Value).GetDeviceAddr());
         }
 
+        public DataGridView ListenerLineGrid()
+        {
+            return FindAll<DataGridView>(Panel).First(g => g.Columns.Count == 3 && g.Columns[1].HeaderText == "Listener line");
+        }
+
         /// <summary>
         /// The value cell of the parameter grid row with this name.
         /// </summary>

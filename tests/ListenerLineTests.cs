@@ -8,11 +8,6 @@ namespace Calderix.Focus.Tests
 {
     public class ListenerLineTests
     {
-        private static DataGridView Grid(Host host)
-        {
-            return Host.FindAll<DataGridView>(host.Panel).First(g => g.Columns.Count == 3 && g.Columns[1].HeaderText == "Listener line");
-        }
-
         [Fact]
         public void ValidLinesAreAddedInvalidOnesDroppedAndResetEmptiesTheList()
         {
@@ -25,11 +20,11 @@ namespace Calderix.Focus.Tests
                 ListenerLine line = Assert.Single(host.Panel.GetListenerLines());
                 Assert.Equal("Front", line.Name);
                 Assert.Equal(30, line.X2);
-                Assert.Equal("Front", Grid(host).Rows[0].Cells[1].Value);
+                Assert.Equal("Front", host.ListenerLineGrid().Rows[0].Cells[1].Value);
 
                 host.Panel.ResetListenerLines();
                 Assert.Empty(host.Panel.GetListenerLines());
-                Assert.Empty(Grid(host).Rows.Cast<DataGridViewRow>());
+                Assert.Empty(host.ListenerLineGrid().Rows.Cast<DataGridViewRow>());
             }
         }
 
@@ -55,7 +50,7 @@ namespace Calderix.Focus.Tests
                 host.Panel.AddListenerLine(true, "Long", 0, 0, 30, 0);
                 host.Panel.AddListenerLine(true, "Short", 0, 0, 3, 0);
                 host.Panel.AddListenerLine(true, "Middle", 0, 0, 10, 0);
-                DataGridView grid = Grid(host);
+                DataGridView grid = host.ListenerLineGrid();
 
                 grid.Sort(grid.Columns[2], ListSortDirection.Ascending);
                 Assert.Equal(new[] { "Short", "Middle", "Long" }, grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[1].Value).ToArray());

@@ -23,7 +23,7 @@ namespace Calderix.Focus.Tests
                 Assert.All(grid.Rows.Cast<DataGridViewRow>(), r => Assert.False(r.Visible));
 
                 Assert.Single(Host.FindAll<FocusLineDeviceList.DeviceListGrid>(host.Panel));
-                Assert.Contains(Host.FindAll<DataGridView>(host.Panel), g => g.Columns.Count == 3 && g.Columns[1].HeaderText == "Listener line");
+                Assert.NotNull(host.ListenerLineGrid());
                 Assert.Single(Host.FindAll<SimulationPanel>(host.Panel));
                 Assert.Single(Host.FindAll<GraphPanel>(host.Panel));
             }

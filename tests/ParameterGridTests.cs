@@ -51,7 +51,10 @@ namespace Calderix.Focus.Tests
                 host.Param(2, 1, 4).Value = 7;
                 host.Select(1, 2);
 
-                host.Cell("Scan angle [°]").IncValue();
+                // The wheel reaches the grid as Mono raises it, with a plain MouseEventArgs.
+                FocusLineParametersGrid grid = host.Find<FocusLineParametersGrid>();
+                grid.CurrentCell = host.Cell("Scan angle [°]");
+                Host.Call(grid, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 0, 0, 120));
                 Assert.Contains(host.Param(1, 1, 4).Value, new[] { 0.5, 7.5 });
                 Assert.Equal(host.Param(1, 1, 4).Value, host.Param(2, 1, 4).Value);
 

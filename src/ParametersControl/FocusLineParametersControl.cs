@@ -590,7 +590,8 @@ namespace Calderix.Focus.ParametersControl
 
             if (changed)
             {
-                ((HandledMouseEventArgs)e).Handled = true;
+                // Mono raises the wheel with a plain MouseEventArgs, which has no Handled flag.
+                if (e is HandledMouseEventArgs) ((HandledMouseEventArgs)e).Handled = true;
                 // This is the class's own Update, so it only redraws when new device data set
                 // updateGrid.
                 Update();

@@ -78,7 +78,7 @@ namespace Calderix.Focus.Tests
                 Assert.Empty(Host.Pixels(grid, CalderixNetColor.Green));
                 Assert.NotEmpty(Host.Pixels(grid, CalderixNetColor.Red));
 
-                host.Panel.CreateSubArray(new List<CombinedSpeaker> { new CombinedArraySpeaker(11, 1) }, 0.6f);
+                host.Panel.CreateSubArray(new List<CombinedSpeaker> { new CombinedArraySpeaker(11, 1), new CombinedArraySpeaker(12, 1) }, 0.6f);
                 Assert.NotEmpty(Host.Pixels(grid, CalderixNetColor.Blue));
             }
         }

@@ -45,6 +45,20 @@ namespace Calderix.Focus.Tests
         }
 
         [Fact]
+        public void FirstDeviceAddedToAShownWindowIsSelectedAndFedWithoutAClick()
+        {
+            using (Host host = new Host())
+            {
+                host.Form.Show();
+                host.Add(1);
+                host.Add(2);
+
+                Assert.True(host.Find<FocusLineDeviceList.DeviceListGrid>().Rows[0].Selected);
+                Assert.True(host.Cell("Scan angle [°]").OwningRow.Visible);
+            }
+        }
+
+        [Fact]
         public void SelectingDevicesFeedsTheGridAndMixedValuesAreMarked()
         {
             using (Host host = new Host(1, 2))

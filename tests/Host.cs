@@ -33,12 +33,15 @@ namespace Calderix.Focus.Tests
         {
             Panel = new FocusLinePanel(Form, devMode);
             foreach (int addr in addrs)
-            {
-                List<DataType> dataTypes;
-                Status[addr] = Example.Program.CreateDevice(addr, "Device " + addr, true, out dataTypes);
-                Data[addr] = dataTypes;
-                Panel.AddDevice(Status[addr], dataTypes);
-            }
+                Add(addr);
+        }
+
+        public void Add(int addr)
+        {
+            List<DataType> dataTypes;
+            Status[addr] = Example.Program.CreateDevice(addr, "Device " + addr, true, out dataTypes);
+            Data[addr] = dataTypes;
+            Panel.AddDevice(Status[addr], dataTypes);
         }
 
         public LineFocusParameters Param(int addr, int channel, int index)

@@ -258,7 +258,12 @@ namespace Calderix.Focus.DeviceList
         }
         else
         {
-          grid.Rows.Add(data);
+          // The cells get the device before the row is added: Mono selects the first row added to
+          // a shown grid before Rows.Add(values) sets the values, so SelectionChanged found no
+          // device in it.
+          DataGridViewRow row = new DataGridViewRow();
+          row.CreateCells(grid, data);
+          grid.Rows.Add(row);
         }
       }
       catch

@@ -94,6 +94,19 @@ namespace Calderix.Focus.Tests
                 row.Selected = addrs.Contains(((FocusBaseData)row.Cells[0].Value).GetDeviceAddr());
         }
 
+        /// <summary>
+        /// Clicks the device list row of this device through the grid's own mouse handling.
+        /// </summary>
+        public void Click(int addr)
+        {
+            DataGridView grid = Find<FocusLineDeviceList.DeviceListGrid>();
+            DataGridViewRow row = grid.Rows.Cast<DataGridViewRow>().Single(r => ((FocusBaseData)r.Cells[0].Value).GetDeviceAddr() == addr);
+            Rectangle cell = grid.GetCellDisplayRectangle(0, row.Index, false);
+            MouseEventArgs e = new MouseEventArgs(MouseButtons.Left, 1, cell.X + cell.Width / 2, cell.Y + cell.Height / 2, 0);
+            Call(grid, "OnMouseDown", e);
+            Call(grid, "OnMouseUp", e);
+        }
+
         public DataGridView ListenerLineGrid()
         {
             return FindAll<DataGridView>(Panel).First(g => g.Columns.Count == 3 && g.Columns[1].HeaderText == "Listener line");

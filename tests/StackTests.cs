@@ -62,6 +62,31 @@ namespace Calderix.Focus.Tests
         }
 
         [Fact]
+        public void RowsCanBeClickedAfterTheSelectedStackIsReleased()
+        {
+            using (Host host = new Host())
+            {
+                host.Form.Show();
+                host.Add(1);
+                host.Add(2);
+                host.Click(2);
+                host.Panel.CreateFocusStack(Speakers(1, 2), CreateFocusStackTrigger.User);
+                host.Click(1001);
+                host.Panel.ReleaseStackOrArray(Speakers(2));
+                host.Add(3);
+
+                host.Click(2);
+                host.Click(1);
+
+                DataGridView grid = host.Find<FocusLineDeviceList.DeviceListGrid>();
+                Assert.Equal(1, ((FocusBaseData)grid.SelectedRows.Cast<DataGridViewRow>().Single().Cells[0].Value).GetDeviceAddr());
+                host.Cell("Scan angle [°]").Value = "10";
+                host.Cell("Scan angle [°]").CommitEdit();
+                Assert.Equal(10, host.Param(1, 1, 4).Value);
+            }
+        }
+
+        [Fact]
         public void RestoredStackIsOnlyCalculatedLocally()
         {
             using (Host host = new Host(1, 2))

@@ -509,6 +509,10 @@ namespace Calderix.Focus.DeviceList
           }
         }
         if (remove != null) {
+          // Hidden first: Mono moves the current cell of a removed row to the next visible row at
+          // or after its neighbour, which is the removed row itself when that neighbour is a
+          // hidden stack member, and the current cell would stay on a row no longer in the grid.
+          remove.Visible = false;
           grid.Rows.Remove(remove);
         }
       }

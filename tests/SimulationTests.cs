@@ -48,6 +48,29 @@ namespace Calderix.Focus.Tests
         }
 
         [Fact]
+        public void UpsideDownCabinetTakesEachSpeakersGainFromItsMirror()
+        {
+            using (Host host = new Host(1, 2))
+            using (Bitmap bitmap = new Bitmap(400, 200))
+            {
+                // Device 1 hangs upside down, device 2 upright. A window centred at 0 with -30 dB
+                // leaves speaker 8 practically silent; at the array's centre height the mirrored
+                // fields agree.
+                host.Param(1, 1, 3).Flags = 0x04;
+                foreach (int addr in new[] { 1, 2 })
+                {
+                    host.Param(addr, 1, 5).Flags = 2;
+                    host.Param(addr, 1, 8).Value = 0;
+                    host.Param(addr, 1, 7).Value = -30;
+                }
+
+                double upsideDown = RenderMap(host, 1, bitmap).calcSpl(1800, 20 * Scale, 2.42 * Scale, 1, Scale);
+                double upright = RenderMap(host, 2, bitmap).calcSpl(1800, 20 * Scale, 2.42 * Scale, 1, Scale);
+                Assert.Equal(upright, upsideDown, 2);
+            }
+        }
+
+        [Fact]
         public void SplScaleAndColoursFollowTheRange()
         {
             Assert.Equal(Color.FromArgb(255, 0, 0), Sim.GetColor(80, 100, 101));

@@ -917,8 +917,8 @@ namespace Calderix.Focus.Simulation
                     if (freq >= lineDataSet.MinFreq && freq <= lineDataSet.MaxFreq)
                     {
                         // Speakers with practically no gain on this channel get no slots and add
-                        // nothing to the field.
-                        if (lineDataSet.Array[i1].Gain[channel] > 0.00001)  // Level of that speaker
+                        // nothing to the field. The gain is read from spk, as below.
+                        if (lineDataSet.Array[spk].Gain[channel] > 0.00001)  // Level of that speaker
                         {
                             actspk += 1;
 

@@ -75,6 +75,13 @@ namespace Calderix.Focus.Tests
 
                 host.Select();
                 Assert.All(grid.Rows.Cast<DataGridViewRow>(), r => Assert.False(r.Visible));
+
+                // Device 1 was fed twice and is gone from the grid: its changes mark nothing.
+                host.Select(2);
+                FocusLineParametersControl control = (FocusLineParametersControl)Host.Field(host.Panel, "parametersControl");
+                control.Update();
+                host.Param(1, 1, 7).Value = -3;
+                Assert.False((bool)Host.Field(control, "updateGrid"));
             }
         }
     }

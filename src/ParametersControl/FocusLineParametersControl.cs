@@ -730,8 +730,9 @@ namespace Calderix.Focus.ParametersControl
             // An empty list hides every row, and hideUnusedRows then has nothing left to hide.
             rowsVisable((list.Count > 0));
 
-            // Each value cell connects to every data set in turn, and each parameter is hooked
-            // once per value cell, so one NewData raise sets the flag several times.
+            // Each value cell connects to every data set in turn. A parameter is unhooked before
+            // it is hooked, so it is hooked once however many value cells there are, and the
+            // unhooking above releases it.
             foreach (FocusBaseData data in list)
             {
                 foreach (DataGridViewRow row in grid.Rows)
@@ -744,6 +745,7 @@ namespace Calderix.Focus.ParametersControl
 
                         foreach (LineFocusParameters p in data.Parameters)
                         {
+                            p.NewData -= parameter_NewData;
                             p.NewData += parameter_NewData;
                         }
 
@@ -751,6 +753,7 @@ namespace Calderix.Focus.ParametersControl
                         {
                             foreach (DataType p in data.AuxData)
                             {
+                                p.NewData -= parameter_NewData;
                                 p.NewData += parameter_NewData;
                             }
 

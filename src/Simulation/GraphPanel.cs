@@ -38,9 +38,11 @@ namespace Calderix.Focus.Simulation
     private Simulation getCurrentSimulation()
     {
       Simulation simulation = null;
-      if (this.currentFocusData != null)
+      // Read once, because Feed may clear it from another thread while the graph paints.
+      FocusBaseData focusData = this.currentFocusData;
+      if (focusData != null)
       {
-        this.simulations.TryGetValue(this.currentFocusData.GetDeviceAddr(), out simulation);
+        this.simulations.TryGetValue(focusData.GetDeviceAddr(), out simulation);
       }
       return simulation;
     }

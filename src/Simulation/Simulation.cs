@@ -409,14 +409,17 @@ namespace Calderix.Focus.Simulation
             }
 
             if (bitmap != null)
-                g.DrawImage(bitmap, graphRectangle.X, graphRectangle.Y);            
+            {
+                g.DrawImage(bitmap, graphRectangle.X, graphRectangle.Y);
+                bitmap.Dispose();
+            }
         }
 
         private Bitmap getSplGraph(Rectangle graphRectangle, float minSpl, float maxSpl)
         {
             float delta = maxSpl - minSpl;
             Bitmap bitmap = new Bitmap(graphRectangle.Width, graphRectangle.Height);
-            Graphics g = Graphics.FromImage(bitmap);
+            using Graphics g = Graphics.FromImage(bitmap);
             
             // Before the first Render sets scale, an empty bitmap is returned to avoid dividing by
             // zero.
@@ -503,7 +506,7 @@ namespace Calderix.Focus.Simulation
         {
             float delta = maxSpl - minSpl;
             Bitmap bitmap = new Bitmap(graphRectangle.Width, graphRectangle.Height);
-            Graphics g = Graphics.FromImage(bitmap);
+            using Graphics g = Graphics.FromImage(bitmap);
                 
             if (scale == 0)
                 return bitmap;
@@ -628,7 +631,10 @@ namespace Calderix.Focus.Simulation
             {
                 // need to rerender if resized
                 if (graphicsBuffer != null && (simulationRectangle.Width != graphicsBuffer.Width || simulationRectangle.Height != graphicsBuffer.Height))
+                {
+                    graphicsBuffer.Dispose();
                     graphicsBuffer = null;
+                }
 
                 // create a new bitmap
                 if (graphicsBuffer == null)
@@ -637,7 +643,8 @@ namespace Calderix.Focus.Simulation
 
                     graphicsBuffer = new Bitmap(simulationRectangle.Width, simulationRectangle.Height);
 
-                    Graphics.FromImage(graphicsBuffer).Clear(Color.Black);
+                    using Graphics bufferGraphics = Graphics.FromImage(graphicsBuffer);
+                    bufferGraphics.Clear(Color.Black);
                     // Labels are suppressed while the buffer is empty, since there is no map for
                     // them to describe yet.
                     draw = false;
@@ -655,8 +662,9 @@ namespace Calderix.Focus.Simulation
                 // the simulation is ready and in the buffer
                 else if (simulationBuffer != null && readyFlag)
                 {
-                    // Ownership of the finished bitmap moves to graphicsBuffer. Nulling
-                    // simulationBuffer stops it being swapped in twice.
+                    // Ownership of the finished bitmap moves to graphicsBuffer, and the old one is
+                    // released. Nulling simulationBuffer stops it being swapped in twice.
+                    graphicsBuffer.Dispose();
                     graphicsBuffer = simulationBuffer;
                     simulationBuffer = null;
                 }
@@ -665,8 +673,8 @@ namespace Calderix.Focus.Simulation
                 g.DrawImage(graphicsBuffer, simulationRectangle);
 
                 // creates an overlay bitmap with the measures, lines, labels
-                Bitmap overlay = new Bitmap(simulationRectangle.Width, simulationRectangle.Height);
-                Graphics g2 = Graphics.FromImage(overlay);
+                using Bitmap overlay = new Bitmap(simulationRectangle.Width, simulationRectangle.Height);
+                using Graphics g2 = Graphics.FromImage(overlay);
                 drawCabinet(g2, simulationRectangle);
                 drawListenerLines(g2, simulationRectangle);
                 if (draw)
@@ -690,7 +698,7 @@ namespace Calderix.Focus.Simulation
 
             Rectangle simulationRectangle = (Rectangle)param;
             simulationBuffer = new Bitmap(simulationRectangle.Width, simulationRectangle.Height);
-            Graphics g = Graphics.FromImage(simulationBuffer);
+            using Graphics g = Graphics.FromImage(simulationBuffer);
 
             // The background is magenta, so any area the scaled map does not cover shows up
             // distinctly.
@@ -705,7 +713,7 @@ namespace Calderix.Focus.Simulation
             // The map is computed at one cell per 4 screen pixels and scaled up by the same
             // factor.
             g.ScaleTransform(simPixSize, simPixSize);
-            var speakerFieldBitmap = getSimulationBitmap(simFreq, simSplMin, simSplMax, simulationRectangle.Width, simulationRectangle.Height, simPixSize, scale);
+            using var speakerFieldBitmap = getSimulationBitmap(simFreq, simSplMin, simSplMax, simulationRectangle.Width, simulationRectangle.Height, simPixSize, scale);
             if (speakerFieldBitmap != null)
                 g.DrawImage(speakerFieldBitmap, 0, 0);
             g.ResetTransform();

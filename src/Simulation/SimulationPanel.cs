@@ -289,7 +289,7 @@ namespace Calderix.Focus.Simulation
 
     private void drawSplLegend(Graphics g)
     {
-      Pen pen = new Pen(Color.Black);
+      using Pen pen = new Pen(Color.Black);
       // The colour bar runs from max at the top to min at the bottom, one pixel row per step. The
       // loop is inclusive, so Height plus 1 rows are drawn.
       float splStep = (simSplMax - simSplMin) / colorMapArea.Height;
@@ -318,9 +318,11 @@ namespace Calderix.Focus.Simulation
 
     private void drawInfo(PaintEventArgs e)
     {
-      if (this.currentFocusData != null)
+      // Read once, because Feed may clear it from another thread while this paints.
+      FocusBaseData focusData = this.currentFocusData;
+      if (focusData != null)
       {
-        e.Graphics.DrawString(this.currentFocusData.ToString(), infoFont, textBrush, 40, 10);
+        e.Graphics.DrawString(focusData.ToString(), infoFont, textBrush, 40, 10);
       }
     }
 
@@ -376,10 +378,11 @@ namespace Calderix.Focus.Simulation
       {
         return;
       }
-      if (this.currentFocusData != null)
+      FocusBaseData focusData = this.currentFocusData;
+      if (focusData != null)
       {
         Simulation simulation = null;
-        if (simulations.TryGetValue(currentFocusData.GetDeviceAddr(), out simulation))
+        if (simulations.TryGetValue(focusData.GetDeviceAddr(), out simulation))
         {
           // Render returns false while the result is not ready, and a wait notice is shown over
           // the plot instead.

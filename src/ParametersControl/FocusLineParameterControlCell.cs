@@ -126,5 +126,20 @@ namespace Calderix.Focus.ParametersControl
             // Right-aligns the text in the area from prepareBounds and centres it vertically.
             graphics.DrawString(cellText, font, textBrush, x + (width - cellTextWidth), y + (height - cellTextHeight) / 2);
         }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                brush.Dispose();
+                brushWarning.Dispose();
+                penWarning.Dispose();
+                brushUpdate.Dispose();
+                textBrushUpdate.Dispose();
+                textBrush.Dispose();
+            }
+
+            base.Dispose(disposing);
+        }
     }
 }

@@ -657,7 +657,7 @@ namespace Calderix.Focus.ParametersControl
 
 			if (mode == FocusLineParameterValueCellMode.Log)
 			{
-				angle = (float)Math.Round(maxAngle * (Math.Log10(value - 9) / 4.3));
+				angle = (float)Math.Round(maxAngle * (Math.Log10(value - 9) / 4.31));
 			}
 			else
 			{

@@ -209,13 +209,16 @@ namespace Calderix.Focus.ParametersControl
 
                             ((FocusLineParameterValueCell)cell).Init();
 
-                            // Once a folding block is seen, every later param joins it until
-                            // another folding block replaces it; a non-folding block does not end
-                            // it.
+                            // The params of a folding block join it; a block that does not fold
+                            // ends it.
                             if (fold)
                             {
                                 blockFold = (FocusLineParameterValueCell)cell;
                                 blockFoldCells.Add(blockFold);
+                            }
+                            else
+                            {
+                                blockFold = null;
                             }
                         }
                     }
@@ -394,13 +397,13 @@ namespace Calderix.Focus.ParametersControl
 
                 try
                 {
-                    // If reading the clipboard fails, clip stays empty and an empty value is still
-                    // written to the cell.
+                    // If reading the clipboard fails, nothing is written to the cell.
                     clip = Clipboard.GetText();
 
                 }
                 catch
                 {
+                    return;
                 }
                
                 // Text longer than 7 characters is ignored rather than committed to the cell.

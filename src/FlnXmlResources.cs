@@ -83,7 +83,8 @@ namespace Calderix.Focus
                     if (!File.Exists(path + file))
                     {
                         FileStream sr = new FileStream(path + file, FileMode.CreateNew, FileAccess.Write);
-                        getStreamFromResource(file).CopyTo(sr);
+                        using Stream resource = getStreamFromResource(file);
+                        resource.CopyTo(sr);
                         sr.Close();
                     }
                 }

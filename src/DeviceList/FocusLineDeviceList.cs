@@ -131,7 +131,8 @@ namespace Calderix.Focus.DeviceList
             }
           }
 
-          new DeviceInfoForm(data.GetDeviceAddr(), gain, data.LineDataSet.Height).ShowDialog();
+          using DeviceInfoForm deviceInfoForm = new DeviceInfoForm(data.GetDeviceAddr(), gain, data.LineDataSet.Height);
+          deviceInfoForm.ShowDialog();
 
         }
 
@@ -247,27 +248,22 @@ namespace Calderix.Focus.DeviceList
     /// <param name="data"></param>
     private void gridAddRows(object[] data)
     {
-      try
+      // A failure reaches the caller, so Add does not subscribe a device that has no row.
+      if (grid.InvokeRequired)
       {
-        if (grid.InvokeRequired)
-        {
-          GridAddDelegate del = new GridAddDelegate(gridAddRows);
-          // Re-posts this same method on the UI thread. BeginInvoke does not wait, so the caller
-          // continues before the row exists.
-          grid.BeginInvoke(del, new object[] { data });
-        }
-        else
-        {
-          // The cells get the device before the row is added: Mono selects the first row added to
-          // a shown grid before Rows.Add(values) sets the values, so SelectionChanged found no
-          // device in it.
-          DataGridViewRow row = new DataGridViewRow();
-          row.CreateCells(grid, data);
-          grid.Rows.Add(row);
-        }
+        GridAddDelegate del = new GridAddDelegate(gridAddRows);
+        // Re-posts this same method on the UI thread. BeginInvoke does not wait, so the caller
+        // continues before the row exists.
+        grid.BeginInvoke(del, new object[] { data });
       }
-      catch
+      else
       {
+        // The cells get the device before the row is added: Mono selects the first row added to
+        // a shown grid before Rows.Add(values) sets the values, so SelectionChanged found no
+        // device in it.
+        DataGridViewRow row = new DataGridViewRow();
+        row.CreateCells(grid, data);
+        grid.Rows.Add(row);
       }
     }
 
@@ -571,29 +567,27 @@ namespace Calderix.Focus.DeviceList
     /// Alle über die Systemsteuerung versteckten Zeilen in der Geräteliste ausblenden.
     /// </summary>
     public void UpdateVisibleStatus() {
-      try {
-        if (grid.InvokeRequired) {
-          UpdateVisibleStatusDelegate del = new UpdateVisibleStatusDelegate(UpdateVisibleStatus);
-          grid.BeginInvoke(del);
-        } else {
+      // A failure reaches the caller rather than leaving rows silently in the wrong state.
+      if (grid.InvokeRequired) {
+        UpdateVisibleStatusDelegate del = new UpdateVisibleStatusDelegate(UpdateVisibleStatus);
+        grid.BeginInvoke(del);
+      } else {
 
-          // Clearing the selection first stops hidden rows from staying selected, where Copy or
-          // Paste could still reach them.
-          grid.ClearSelection();
+        // Clearing the selection first stops hidden rows from staying selected, where Copy or
+        // Paste could still reach them.
+        grid.ClearSelection();
 
-          lock (lockObject) {
-            foreach (DataGridViewRow row in grid.Rows) {
-              FocusBaseData data = row.Cells[0].Value as FocusBaseData;
-              if (data != null) {
-                // Stacked devices are hidden but never removed, so lookups and GetFocusDeviceList
-                // still return them.
-                row.Visible = !data.IsStacked();
-              }
+        lock (lockObject) {
+          foreach (DataGridViewRow row in grid.Rows) {
+            FocusBaseData data = row.Cells[0].Value as FocusBaseData;
+            if (data != null) {
+              // Stacked devices are hidden but never removed, so lookups and GetFocusDeviceList
+              // still return them.
+              row.Visible = !data.IsStacked();
             }
           }
         }
       }
-      catch { }
     }
 
   }

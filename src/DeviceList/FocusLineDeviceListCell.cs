@@ -93,6 +93,17 @@ namespace Calderix.Focus.DeviceList
                 (float)this.x + (this.width - this.cellTextWidth) / 2,
                 (float)this.y + (this.height - this.cellTextHeight) / 2);
         }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                this.brush.Dispose();
+                this.textBrush.Dispose();
+            }
+
+            base.Dispose(disposing);
+        }
     }
 
     class FocusLineDeviceListDeviceAddrColumn : DataGridViewTextBoxColumn
@@ -142,10 +153,10 @@ namespace Calderix.Focus.DeviceList
             // If the value is not FocusBaseData, only the base parts are painted.
             FocusBaseData focusBaseData = this.Value as FocusBaseData;
 
-            // The background is left out of the base paint, and the status colour rectangle is
-            // drawn in its place.
+            // The device object's own text is left out of the base paint, and the status colour
+            // rectangle is drawn over the background, inset by pad.
             base.Paint(graphics, clipBounds, cellBounds, rowIndex, cellState, value,
-                formattedValue, errorText, cellStyle, advancedBorderStyle, paintParts & ~DataGridViewPaintParts.Background);
+                formattedValue, errorText, cellStyle, advancedBorderStyle, paintParts & ~DataGridViewPaintParts.ContentForeground);
 
             if (focusBaseData == null) return;
             this.prepareBounds(cellBounds);

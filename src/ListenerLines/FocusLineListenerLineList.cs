@@ -155,7 +155,7 @@ namespace Calderix.Focus.ListenerLines
         private void edit(DataGridViewRow row)
         {
             ListenerLine listenerLine = row.Tag as ListenerLine;
-            EditListenerLine dlgEditListenerLine = new EditListenerLine(
+            using EditListenerLine dlgEditListenerLine = new EditListenerLine(
                 listenerLine.X1, listenerLine.Z1, listenerLine.X2, listenerLine.Z2, listenerLine.Name);
             // Only OK applies the edit. The values are copied into the existing object, so the
             // instance held in the list and in Tag stays the same.
@@ -335,7 +335,7 @@ namespace Calderix.Focus.ListenerLines
 
         internal void ShowAddDialog()
         {
-            EditListenerLine dlgEditListenerLine = new EditListenerLine();
+            using EditListenerLine dlgEditListenerLine = new EditListenerLine();
             if (dlgEditListenerLine.ShowDialog() == DialogResult.OK)
             {
                 ListenerLine listenerLine = dlgEditListenerLine.ListenerLine;

@@ -91,7 +91,8 @@ namespace Calderix.Focus
 
 
             // The new calculation must done with the stacking speaker count and height
-            // Remove the device based Simulation Frequency and calculate a new one
+            // The devices' own Simulation Frequency entries stay in the list, loaded with the first
+            // device's value above, so an export of the base device keeps one; the stack adds its own
             double minFreq = this.lineDataSet.DefaultSimFreq;
             // The first device's parameter with DSP address LSB 11 overrides the model default; if
             // several match, the last one wins.

@@ -55,6 +55,9 @@ namespace Calderix.Focus.Simulation
         private float preAngle;
 
         private object simulationThreadLock = new object();
+        // Held while the background render rebuilds the source points and while the UI thread
+        // reads them for the graph and the labels.
+        private object simPointsLock = new object();
         private int speakerCount;
 
         private Bitmap graphicsBuffer;
@@ -227,7 +230,9 @@ namespace Calderix.Focus.Simulation
                 PointF point = points[i];
                 // Label points are in metres. Passing point·scale with pixelSize 1 lets calcSpl
                 // divide by scale back to metres.
-                var spl = calcSpl(simFreq, point.X * scale, point.Y * scale, 1, scale);
+                double spl;
+                lock (simPointsLock)
+                    spl = calcSpl(simFreq, point.X * scale, point.Y * scale, 1, scale);
 
                 string value = string.Format("{0:0.0}", spl);
                 PointF drawPoint = new PointF(point.X * scale, simulationRectangle.Height - (point.Y * scale));
@@ -398,14 +403,17 @@ namespace Calderix.Focus.Simulation
             updateGraphRequest = false;
             Bitmap bitmap = null;
 
-            switch (graphMode)
+            lock (simPointsLock)
             {
-                case GraphMode.Freq:
-                    bitmap = getFreqGraph(graphRectangle, minSpl, maxSpl, freqLocation);
-                    break;
-                case GraphMode.Spl:
-                    bitmap = getSplGraph(graphRectangle, minSpl, maxSpl);
-                    break;
+                switch (graphMode)
+                {
+                    case GraphMode.Freq:
+                        bitmap = getFreqGraph(graphRectangle, minSpl, maxSpl, freqLocation);
+                        break;
+                    case GraphMode.Spl:
+                        bitmap = getSplGraph(graphRectangle, minSpl, maxSpl);
+                        break;
+                }
             }
 
             if (bitmap != null)
@@ -704,7 +712,8 @@ namespace Calderix.Focus.Simulation
             // distinctly.
             g.Clear(Color.Magenta);
 
-            initCalcSpl(simFreq, upSideDown);
+            lock (simPointsLock)
+                initCalcSpl(simFreq, upSideDown);
 
             // initCalcSpl has just rebuilt the source points, so graphs drawn from calcSpl must be
             // redrawn.

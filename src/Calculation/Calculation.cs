@@ -237,7 +237,7 @@ namespace Calderix.Focus.Calculation
 
       // The bow-curve taper samples half a sine period across the array. For example, 8 speakers
       // give pi/8 per element, sampled at (i-0.5).
-      double dOptimalAngle = 3.141592653589793 / ldsFunc.SpeakerCount;
+      double dOptimalAngle = Math.PI / ldsFunc.SpeakerCount;
 
 
 
@@ -362,7 +362,7 @@ namespace Calderix.Focus.Calculation
       }
 
       double nCount = ldsBH.SpeakerCount;
-      double alpha = 3.141592653589793 / nCount;
+      double alpha = Math.PI / nCount;
 
       // Window mittels gewaehlter NA in einen zentralen, aufzubrechenden, Bereich und einen Rand teilen
       double center2num = nCount * center / 100;
@@ -378,7 +378,7 @@ namespace Calderix.Focus.Calculation
 
       int numWindowLeft = (int)nCount - numWindowRight;
 
-      int dummy = 0;
+      int windowPosition = 0;
 
       // mit Hilfe von numWindowRight eigenen alpha für rechten Window-Bereich berechnen
       // /2 da ei rechtem Fenster nur 1/2 Periode eines Cosliniencosinus abgetastet wird
@@ -387,12 +387,12 @@ namespace Calderix.Focus.Calculation
           numWindowLeft = 1;
         }
 
-        alpha = (3.141592653589793 / numWindowLeft) / 2;
-        dummy = index; // keine punktsymetrische Windows-Verschiebung erforderlich
+        alpha = (Math.PI / numWindowLeft) / 2;
+        windowPosition = index; // keine punktsymetrische Windows-Verschiebung erforderlich
       } else {
-        alpha = (3.141592653589793 / numWindowRight) / 2;
+        alpha = (Math.PI / numWindowRight) / 2;
         // Right-side elements count down from the far end, so both halves rise towards the center.
-        dummy = (int)nCount - index + 1; // Verschiebe Fenster symetrisch zum Punkt 0 
+        windowPosition = (int)nCount - index + 1; // Verschiebe Fenster symetrisch zum Punkt 0 
       }
 
       // BH_Window ein/aus?
@@ -402,7 +402,7 @@ namespace Calderix.Focus.Calculation
         ldsBH.Array[index].Gain[ch] = 1 *
           (Math.Pow(10, gain / 10) *
             1 *
-            (0.42323 - 0.49755 * (Math.Cos(2 * alpha * (2 * dummy - 1) / 2)) + 0.07922 * (Math.Cos(4 * alpha * (2 * dummy - 1) / 2))));
+            (0.42323 - 0.49755 * (Math.Cos(2 * alpha * (2 * windowPosition - 1) / 2)) + 0.07922 * (Math.Cos(4 * alpha * (2 * windowPosition - 1) / 2))));
 
       } else {
         ldsBH.Array[index].Gain[ch] = Math.Pow(10, gain / 10);

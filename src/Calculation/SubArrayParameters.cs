@@ -151,7 +151,7 @@ namespace Calderix.Focus.Calculation
       }
 
       double distWg = 0;
-      double alpha = 3.141592653589793 / nSpeakerCnt;
+      double alpha = Math.PI / nSpeakerCnt;
       double uptilt = 0;
       double delayTime = 0;
       double waveguideSTop = 0;
@@ -282,19 +282,19 @@ namespace Calderix.Focus.Calculation
 
       pre_correlation = 1000000;
 
-      bool sameGain = false;
+      bool differentGains = false;
       // Shading-Tabelle
       double firstGain = gainmes[1];
       for (int i = 1; i <= nSpeakerCnt; i++) {
 
         if (gainmes[i] != firstGain) {
-          // The flag is true when gains differ, so true means shading is needed.
-          sameGain = true;
+          // Differing gains mean shading is needed.
+          differentGains = true;
         }
 
       }
 
-      if (!sameGain) {
+      if (!differentGains) {
 
         // Gleiche Gains => kein Shading nötig
         waveguide = 50;
@@ -308,14 +308,14 @@ namespace Calderix.Focus.Calculation
 
       } else { 
 
-        int window_on = 0;
+        int index = 0;
         // 91 gains times 101 centers, each scoring the same window blackmanHarrisWindow uses, with
         // the window always on.
         for (int i = -90; i <= 0; i++) {
 
           for (shading = 0; shading <= 100; shading++) {
 
-            for (window_on = 1; window_on <= nSpeakerCnt; window_on++) {
+            for (index = 1; index <= nSpeakerCnt; index++) {
 
               // Winkelwerte für cos-Berechnung ermitteln
 
@@ -329,26 +329,26 @@ namespace Calderix.Focus.Calculation
 
               int numWindowLeft = nSpeakerCnt - numWindowRight;
 
-              double dummy = 0;
+              double windowPosition = 0;
 
               // mit Hilfe von numWindowRight eigenen alpha für rechten Window-Bereich berechnen
               // /2 da ei rechtem Fenster nur 1/2 Periode eines Cosliniencosinus abgetastet wird
-              if (window_on <= window) {
+              if (index <= window) {
                 if (numWindowLeft == 0) {
                   numWindowLeft = 1;
                 }
 
-                alpha = (3.141592653589793 / numWindowLeft) / 2;
-                dummy = window_on; // keine punktsymetrische Windows-Verschiebung erforderlich
+                alpha = (Math.PI / numWindowLeft) / 2;
+                windowPosition = index; // keine punktsymetrische Windows-Verschiebung erforderlich
               } else {
-                alpha = (3.141592653589793 / numWindowRight) / 2;
-                dummy = nSpeakerCnt - window_on + 1; // Verschiebe Fenster symetrisch zum Punkt 0 
+                alpha = (Math.PI / numWindowRight) / 2;
+                windowPosition = nSpeakerCnt - index + 1; // Verschiebe Fenster symetrisch zum Punkt 0 
               }
 
-              Lg[window_on] = 1 *
+              Lg[index] = 1 *
                 (Math.Pow(10, i / 10.0) *
                   1 *
-                  (0.42323 - 0.49755 * (Math.Cos(2 * alpha * (2 * dummy - 1) / 2)) + 0.07922 * (Math.Cos(4 * alpha * (2 * dummy - 1) / 2))));
+                  (0.42323 - 0.49755 * (Math.Cos(2 * alpha * (2 * windowPosition - 1) / 2)) + 0.07922 * (Math.Cos(4 * alpha * (2 * windowPosition - 1) / 2))));
             }
 
             // Log-ratio error per element. An element with a modelled gain of 0 adds a fixed 1.
@@ -386,7 +386,7 @@ namespace Calderix.Focus.Calculation
             largeLoss = true;
           }
 
-          if (sameGain) {
+          if (differentGains) {
             setFlags(STEERANGLE, CHECKBOXWINDOW, true);
           } else {
             setFlags(STEERANGLE, CHECKBOXWINDOW, false);

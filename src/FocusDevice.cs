@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Calderix.Communication;
 using Calderix.Communication.Types;
+using Calderix.Focus.Line;
 
 namespace Calderix.Focus
 {
@@ -101,7 +102,7 @@ namespace Calderix.Focus
             }
 
             // add Dummy Paramters for simulation frequency
-            this.parameters.Add(new LineFocusParameters(status.DeviceAddr, 1, 11, lineDataSet.DefaultSimFreq, 0));
+            this.parameters.Add(new LineFocusParameters(status.DeviceAddr, 1, LineFocusFunctions.CalculatedSimulationFrequency, lineDataSet.DefaultSimFreq, 0));
 
             // Some tests
             if (lineDataSet.SpeakerCount != focusGainLine[1].Count)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Calderix.Communication.Types;
+using Calderix.Focus.Line;
 
 namespace Calderix.Focus
 {
@@ -101,7 +102,7 @@ namespace Calderix.Focus
                     minFreq = dat.Value;
 
             // add a new pseudo sim freq parameter 
-            this.parameters.Add(new LineFocusParameters(this.GetDeviceAddr(), 1, 11, minFreq, 0));
+            this.parameters.Add(new LineFocusParameters(this.GetDeviceAddr(), 1, LineFocusFunctions.CalculatedSimulationFrequency, minFreq, 0));
         }
 
 

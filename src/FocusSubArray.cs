@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Calderix.Communication.Types;
 using Calderix.Focus.Calculation;
+using Calderix.Focus.Line;
 
 namespace Calderix.Focus
 {
@@ -31,9 +32,9 @@ namespace Calderix.Focus
             parameters = new List<LineFocusParameters>();
             lineDataSet = new LineDataSet(delays.Count, distance);
 
-            parameters.Add(new LineFocusParameters(deviceAddr, 1, 1, 0.1, 0));
-            parameters.Add(new LineFocusParameters(deviceAddr, 1, 2, 2, 0));
-            parameters.Add(new LineFocusParameters(deviceAddr, 1, 10, 0, 0));
+            parameters.Add(new LineFocusParameters(deviceAddr, 1, LineFocusFunctions.CalculatedDimensionsX, 0.1, 0));
+            parameters.Add(new LineFocusParameters(deviceAddr, 1, LineFocusFunctions.CalculatedDimensionsY, 2, 0));
+            parameters.Add(new LineFocusParameters(deviceAddr, 1, LineFocusFunctions.CalculatedPreAngle, 0, 0));
             parameters.Add(new LineFocusParameters(deviceAddr, 1, 4, 0, 1));
             parameters.Add(new LineFocusParameters(deviceAddr, 1, 5, 3, 0, 0));
             parameters.Add(new LineFocusParameters(deviceAddr, 1, 7, 0, 0));
@@ -47,7 +48,7 @@ namespace Calderix.Focus
                 subArrayParameters = new SubArrayParameters(delays, gains, parameters, distance);
             }
 
-            parameters.Add(new LineFocusParameters(deviceAddr, 1, 11, lineDataSet.DefaultSimFreq, 0));
+            parameters.Add(new LineFocusParameters(deviceAddr, 1, LineFocusFunctions.CalculatedSimulationFrequency, lineDataSet.DefaultSimFreq, 0));
         }        
 
         public override bool IsOnline()

@@ -1,6 +1,7 @@
 using Calderix.Communication;
 using Calderix.Communication.Types;
 using Calderix.Focus.DeviceList;
+using Calderix.Focus.Line;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -122,16 +123,16 @@ namespace Calderix.Focus.DeviceList
         FocusBaseData data = grid.SelectedRows[0].Cells[cnDeviceAddr.Index].Value as FocusBaseData;
         if (data != null) {
 
-          double gain = 0;
+          double zPos = 0;
           foreach (LineFocusParameters lfp in data.Parameters) {
-            // Function index 2 is read as the gain for the info dialog. If several parameters
-            // carry that index, the last one wins, and with none the gain stays 0.
-            if (lfp.FunctionIndex == 2) {
-              gain = lfp.Value;
+            // The Y dimension is the Z-pos of the info dialog. If several parameters carry that
+            // index, the last one wins, and with none the Z-pos stays 0.
+            if (lfp.FunctionIndex == LineFocusFunctions.CalculatedDimensionsY) {
+              zPos = lfp.Value;
             }
           }
 
-          using DeviceInfoForm deviceInfoForm = new DeviceInfoForm(data.GetDeviceAddr(), gain, data.LineDataSet.Height);
+          using DeviceInfoForm deviceInfoForm = new DeviceInfoForm(data.GetDeviceAddr(), zPos, data.LineDataSet.Height);
           deviceInfoForm.ShowDialog();
 
         }

@@ -199,10 +199,9 @@ namespace Calderix.Focus
             graphPanel.Remove(deviceAddr);
             focusCalculation.Remove(deviceAddr);
 
-            StackMate tmp;
             // The speaker's stack mate record is dropped so a later stack restore can no longer
             // chain through it.
-            stackMateDb.TryRemove(deviceAddr, out tmp);
+            stackMateDb.TryRemove(deviceAddr, out _);
 
             deviceList.UpdateVisibleStatus();
 
@@ -282,10 +281,8 @@ namespace Calderix.Focus
                         // address at 0.
                         firstDeviceAddr = combinedSpeaker.Id + FocusSubArray.SUBARRAY_ID_OFFSET;
                     }
-                    SystemDelay delay = speaker.Delay;
-                    DynamicGain gain = speaker.Gain;
-                    delays.Add(i, delay);
-                    gains.Add(i, gain);
+                    delays.Add(i, speaker.Delay);
+                    gains.Add(i, speaker.Gain);
                     i++;
                 }
                 else

@@ -20,10 +20,9 @@ namespace Calderix.Focus.Calculation
     }
 
     internal void Remove(int deviceAddr) {
-      Calculation calc = null;
       // This only drops the dictionary entry. The Calculation stays subscribed to its device's
       // events.
-      calculations.TryRemove(deviceAddr, out calc);
+      calculations.TryRemove(deviceAddr, out _);
     }
 
   }

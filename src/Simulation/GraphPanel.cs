@@ -82,8 +82,7 @@ namespace Calderix.Focus.Simulation
 
     internal void Remove(int deviceAddr)
     {
-      Simulation s = null;
-      this.simulations.TryRemove(deviceAddr, out s);
+      this.simulations.TryRemove(deviceAddr, out _);
     }
 
     private delegate void AsyncRefreshDelegate();

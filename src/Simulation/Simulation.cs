@@ -480,8 +480,8 @@ namespace Calderix.Focus.Simulation
                     if (!l.Visible)
                         continue;
 
-                    float x1 = (float)(l.X1 * scale);
-                    float z1 = (float)(l.Z1 * scale);
+                    float x1 = l.X1 * scale;
+                    float z1 = l.Z1 * scale;
 
                     // One sample per horizontal pixel along the line. m is the height change per
                     // horizontal pixel.
@@ -992,7 +992,7 @@ namespace Calderix.Focus.Simulation
 
             double fs = freq;
             // The level is averaged over five frequencies at 0.8, 0.9, 1.0, 1.1 and 1.2 times
-            // freq. This smooths out narrow interference notches. Line 914 divides by 5 to make it
+            // freq. This smooths out narrow interference notches. The division by 5 below makes it
             // a mean.
             for (int i1 = -2; i1 <= 2; i1++)
             {

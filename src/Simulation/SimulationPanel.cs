@@ -480,15 +480,15 @@ namespace Calderix.Focus.Simulation
     /// </summary>
     internal void RefreshGraphics()
     {
-      bool resized = false;
+      bool repaint = false;
       if (this.resized)
       {
-        resized = true;
+        repaint = true;
         this.resized = false;
       }
       if (this.listenerLinesChanged)
       {
-        resized = true;
+        repaint = true;
         this.listenerLinesChanged = false;
       }
       if (this.currentFocusData != null)
@@ -496,16 +496,15 @@ namespace Calderix.Focus.Simulation
         Simulation simulation = null;
         if (this.simulations.TryGetValue(this.currentFocusData.GetDeviceAddr(), out simulation))
         {
-          if (simulation.UpdateRequest) { resized = true; }
+          if (simulation.UpdateRequest) { repaint = true; }
         }
       }
-      if (resized) { this.Refresh(); }
+      if (repaint) { this.Refresh(); }
     }
 
     internal void Remove(int deviceAddr)
     {
-      Simulation s = null;
-      this.simulations.TryRemove(deviceAddr, out s);
+      this.simulations.TryRemove(deviceAddr, out _);
     }
     #endregion
   }

@@ -427,9 +427,9 @@ namespace Calderix.Focus.DeviceList
         foreach (DataGridViewRow item in grid.SelectedRows) {
           // Column 0 is read by its fixed position and not through cnDeviceAddr.Index. Every cell
           // holds the same device, so either one works even after the user reorders columns.
-          FocusBaseData temp = item.Cells[0].Value as FocusBaseData;
-          if (temp != null) {
-            selDevices.Add(temp);
+          FocusBaseData device = item.Cells[0].Value as FocusBaseData;
+          if (device != null) {
+            selDevices.Add(device);
           }
         }
         SelectionChanged(this, new FocusLineDeviceListEventArgs(selDevices));

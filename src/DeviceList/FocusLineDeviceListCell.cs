@@ -42,7 +42,7 @@ namespace Calderix.Focus.DeviceList
             this.cellText = text;
             this.cellTextWidth = TextRenderer.MeasureText(this.cellText, this.font).Width;
             this.cellTextHeight = TextRenderer.MeasureText(this.cellText, this.font).Height;
-            bool isComplete = false;
+            bool shortened = false;
             // Drops one character at a time, measuring with the ellipsis appended, until text plus
             // padding fits. It stops at one character, so very narrow cells may still overflow.
             // Height is measured only once, from the untrimmed text.
@@ -55,10 +55,10 @@ namespace Calderix.Focus.DeviceList
 
                 this.cellText = this.cellText.Substring(0, this.cellText.Length - 1);
                 this.cellTextWidth = TextRenderer.MeasureText(this.cellText + "…", this.font).Width;
-                isComplete = true;
+                shortened = true;
             }
 
-            if (isComplete) this.cellText += "…";
+            if (shortened) this.cellText += "…";
             // The text colour follows the cell's selection state so it stays readable on the
             // selection highlight.
             if (this.Selected)

@@ -15,7 +15,7 @@ namespace Calderix.Focus.ListenerLines
     {
         DataGridViewCheckBoxColumn cnVisible = new DataGridViewCheckBoxColumn();
         DataGridViewTextBoxColumn cnName = new DataGridViewTextBoxColumn();
-        DataGridViewTextBoxColumn cnPositions = new DataGridViewTextBoxColumn();
+        DataGridViewTextBoxColumn cnLength = new DataGridViewTextBoxColumn();
 
         private DataGridView grid;
         private MenuItem menuItemEdit;
@@ -230,7 +230,7 @@ namespace Calderix.Focus.ListenerLines
         /// </summary>
         private void grid_SortCompare(object sender, DataGridViewSortCompareEventArgs e)
         {
-            if (e.Column == this.cnPositions)
+            if (e.Column == this.cnLength)
             {
                 ListenerLine l1 = this.grid.Rows[e.RowIndex1].Tag as ListenerLine;
                 ListenerLine l2 = this.grid.Rows[e.RowIndex2].Tag as ListenerLine;
@@ -307,15 +307,15 @@ namespace Calderix.Focus.ListenerLines
             this.cnName.FillWeight = 100;
             this.cnName.MinimumWidth = 60;
 
-            this.cnPositions.HeaderText = "Length";
-            this.cnPositions.FillWeight = 60;
-            this.cnPositions.MinimumWidth = 60;
+            this.cnLength.HeaderText = "Length";
+            this.cnLength.FillWeight = 60;
+            this.cnLength.MinimumWidth = 60;
 
             DataGridViewColumn[] cols = new DataGridViewColumn[]
             {
                 this.cnVisible,
                 this.cnName,
-                this.cnPositions
+                this.cnLength
             };
 
             foreach (DataGridViewColumn c in cols)

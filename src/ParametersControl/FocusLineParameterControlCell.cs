@@ -53,7 +53,7 @@ namespace Calderix.Focus.ParametersControl
             cellTextWidth = TextRenderer.MeasureText(cellText, font).Width;
             cellTextHeight = TextRenderer.MeasureText(cellText, font).Height;
 
-            Boolean first=false;
+            Boolean shortened=false;
 
             // Trims one character at a time until the text plus its ellipsis fits, keeping at
             // least one character.
@@ -65,10 +65,10 @@ namespace Calderix.Focus.ParametersControl
 
                 // Only the width is measured again; the height stays that of the untrimmed text.
                 cellTextWidth = TextRenderer.MeasureText(cellText + "…", font).Width;
-                first = true;
+                shortened = true;
             }
 
-            if (first)
+            if (shortened)
             {
                 cellText += "…";
             }

@@ -347,19 +347,19 @@ namespace Calderix.Focus.ParametersControl
             ContextMenu menuParameter = new ContextMenu();
 
             // add copy and paste entry
-            MenuItem item1 = new MenuItem("Copy value");
-            MenuItem item2 = new MenuItem("Paste value");
-            MenuItem item3 = new MenuItem("Sync value");
+            MenuItem itemCopy = new MenuItem("Copy value");
+            MenuItem itemPaste = new MenuItem("Paste value");
+            MenuItem itemSync = new MenuItem("Sync value");
 
-            item1.Click += new EventHandler(menuItemCopy_Click);
-            item2.Click += new EventHandler(menuItemPaste_Click);
-            item3.Click += new EventHandler(menuItemSync_Click);
+            itemCopy.Click += new EventHandler(menuItemCopy_Click);
+            itemPaste.Click += new EventHandler(menuItemPaste_Click);
+            itemSync.Click += new EventHandler(menuItemSync_Click);
 
 
-            menuParameter.MenuItems.Add(item1);
-            menuParameter.MenuItems.Add(item2);
+            menuParameter.MenuItems.Add(itemCopy);
+            menuParameter.MenuItems.Add(itemPaste);
             menuParameter.MenuItems.Add(new MenuItem("-"));
-            menuParameter.MenuItems.Add(item3);
+            menuParameter.MenuItems.Add(itemSync);
 
             grid.ContextMenu = menuParameter;
         }
